@@ -1,4 +1,3 @@
-using static System.Buffer;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -26,10 +25,10 @@ internal static class LicenseFileCrypto
             aesGcm.Encrypt(nonce, plain, ciphertext, tag);
 
         var file = new byte[Magic.Length + nonce.Length + ciphertext.Length + tag.Length];
-        BlockCopy(Magic, 0, file, 0, Magic.Length);
-        BlockCopy(nonce, 0, file, Magic.Length, nonce.Length);
-        BlockCopy(ciphertext, 0, file, Magic.Length + nonce.Length, ciphertext.Length);
-        BlockCopy(tag, 0, file, Magic.Length + nonce.Length + ciphertext.Length, tag.Length);
+        Buffer.BlockCopy(Magic, 0, file, 0, Magic.Length);
+        Buffer.BlockCopy(nonce, 0, file, Magic.Length, nonce.Length);
+        Buffer.BlockCopy(ciphertext, 0, file, Magic.Length + nonce.Length, ciphertext.Length);
+        Buffer.BlockCopy(tag, 0, file, Magic.Length + nonce.Length + ciphertext.Length, tag.Length);
 
         CryptographicOperations.ZeroMemory(plain);
         CryptographicOperations.ZeroMemory(key);
