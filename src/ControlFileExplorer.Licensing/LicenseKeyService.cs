@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -207,7 +206,7 @@ public static class LicenseKeyService
     {
         if (IsSignedFormat(input!))
         {
-            var normalized = NormalizeLicenseKey(input!);
+            var normalized = NormalizeLicenseKey(input);
             return normalized.Length > 12 ? FormatSignedKey(normalized.Substring(4, 8), normalized.Substring(12)) : (input?.Trim() ?? string.Empty);
         }
 
